@@ -1,0 +1,6 @@
+namespace VelleTia.Contracts.Enums;
+
+/// <summary>
+/// Operating systems an agent can run on.
+/// </summary>
+public enum AgentOs { Windows, Linux }

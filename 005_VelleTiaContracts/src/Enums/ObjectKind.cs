@@ -1,0 +1,10 @@
+namespace VelleTia.Contracts.Enums;
+
+public enum ObjectKind
+{
+    Table,
+    View,
+    Sheet,
+    File,
+    Endpoint
+}
