@@ -33,5 +33,7 @@ public enum ErrorCode
     /// <summary>The agent refused to open the path: the target is not on its allowed list, or routing to it is disabled. Distinct from the target being merely unreachable, because the two have opposite fixes.</summary>
     TunnelTargetBlocked = 19,
     /// <summary>The run exceeded its memory budget and was killed so the agent would stay up.</summary>
-    MemoryLimitExceeded = 20
+    MemoryLimitExceeded = 20,
+    /// <summary>The tunnel target did not answer: unreachable or timed out, as opposed to refused.</summary>
+    TunnelTargetUnreachable = 21
 }

@@ -46,7 +46,7 @@ public sealed class LaunchPlanner
 
         // The attempt is counted in the marker before the process starts, so a crash that kills
         // the launcher still uses up the attempt.
-        return new LaunchPlan(pending, Watch: true, marker with { History = kept, Attempts = marker.Attempts + 1 });
+        return new LaunchPlan(pending, WatchForHealth: true, marker with { History = kept, Attempts = marker.Attempts + 1 });
     }
 
     /// <summary>The marker to record after the seed put the baseline where the launcher starts from. It takes
@@ -117,9 +117,9 @@ public sealed class LaunchPlanner
         // Nothing installed and nothing remembered: the plan starts nothing, and the caller may
         // seed the baseline.
         if (target is null)
-            return new LaunchPlan(null, Watch: false, marker with { Version = null, Attempts = 0 });
+            return new LaunchPlan(null, WatchForHealth: false, marker with { Version = null, Attempts = 0 });
 
         var remembered = new[] { target }.Concat(marker.History.Where(entry => !Names.Equals(entry, target))).Take(MaxRetainedVersions).ToList();
-        return new LaunchPlan(target, Watch: false, marker with { Version = target, Attempts = 0, History = remembered });
+        return new LaunchPlan(target, WatchForHealth: false, marker with { Version = target, Attempts = 0, History = remembered });
     }
 }

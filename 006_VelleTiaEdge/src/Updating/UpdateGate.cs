@@ -16,8 +16,8 @@ public sealed class UpdateGate
     /// </summary>
     public bool IsHoldingCommands => _staging || _updateOnly;
 
-    /// <summary>The rejection reason reported for held-back commands; always <see cref="AckRejectionReason.None" />.</summary>
-    public AckRejectionReason Reason => AckRejectionReason.None;
+    /// <summary>The rejection reason reported for held-back commands; always <see cref="AckRejectionReason.BusyUpdating" />.</summary>
+    public AckRejectionReason Reason => AckRejectionReason.BusyUpdating;
 
     /// <summary>Claims staging; refuses when another process already owns it.</summary>
     public bool TryBeginStaging()

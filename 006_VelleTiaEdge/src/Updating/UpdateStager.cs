@@ -151,15 +151,15 @@ public sealed class UpdateStager
             .Distinct(comparer!)
             .ToList();
 
-        // Writing a fresh marker resets the boot lifetime, cooldown and last failure, so an
+        // Writing a fresh marker resets the attempts and the last failure, so an
         // earlier failure does not carry over to the newly pending version.
         _markers.Write(new UpdateMarker(
             version,
             UpdateState.Pending,
             runningVersion,
-            LastBootLifetimeSeconds: 0,
-            FailureCooldownUntil: null,
-            LastFailure: null,
+            Attempts: 0,
+            FailedVersion: null,
+            FailureReason: null,
             History: history));
     }
 

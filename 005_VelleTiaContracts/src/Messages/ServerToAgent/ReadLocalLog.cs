@@ -52,7 +52,7 @@ public sealed record ReadLocalLog(
     string? File = null,
     long? Before = null,
     long? After = null,
-    int MaxLines = DefaultMaxLines,
+    int MaxLines = ReadLocalLog.DefaultMaxLines,
     LogLevel? MinLevel = null,
     string? Contains = null) : IMessage
 {
