@@ -108,3 +108,91 @@ public sealed record IpcEntityInfo
     /// </summary>
     public required string Slug { get; init; }
 }
+
+/// <summary>One service the Bridge relays, as bridge.json holds it.</summary>
+public sealed record IpcService
+{
+    public Guid ServiceKey { get; init; }
+
+    public string Name { get; init; } = "";
+
+    public string Host { get; init; } = "";
+
+    public int Port { get; init; }
+
+    public bool Enabled { get; init; }
+}
+
+/// <summary>The services in bridge.json.</summary>
+public sealed record IpcServiceList(IReadOnlyList<IpcService> Services);
+
+/// <summary>A service with what the server and the tunnels say of it.</summary>
+public sealed record IpcServiceStatus
+{
+    public Guid ServiceKey { get; init; }
+
+    public string Name { get; init; } = "";
+
+    public string Host { get; init; } = "";
+
+    public int Port { get; init; }
+
+    public bool Enabled { get; init; }
+
+    /// <summary>The server's decision on this service.</summary>
+    public IpcApproval Approval { get; init; }
+
+    /// <summary>The server's view of the service, for display.</summary>
+    public string PelvoTorStatus { get; init; } = "";
+
+    /// <summary>Why the server rejected the service, when it did.</summary>
+    public string? ApprovalReason { get; init; }
+
+    /// <summary>Whether the server routes the service; <c>null</c> until it has said.</summary>
+    public bool? ServerEnabled { get; init; }
+
+    public int? PublicPort { get; init; }
+
+    public string? PublicAddress { get; init; }
+
+    public int? OpenSessions { get; init; }
+
+    /// <summary>Whether the last check reached the service's host and port; <c>null</c> when none ran.</summary>
+    public bool? TargetReachable { get; init; }
+
+    public DateTimeOffset? TargetCheckedAt { get; init; }
+
+    public string? TargetDetail { get; init; }
+}
+
+/// <summary>A service to add to bridge.json.</summary>
+public sealed record AddServiceRequest
+{
+    public string Name { get; init; } = "";
+
+    public string Host { get; init; } = "";
+
+    public int Port { get; init; }
+
+    public bool Enabled { get; init; } = true;
+}
+
+/// <summary>
+/// A change to one service, named by its key or name. Host and port are locked: a value that
+/// differs from the stored one is refused.
+/// </summary>
+public sealed record EditServiceRequest
+{
+    public string Service { get; init; } = "";
+
+    public string? Name { get; init; }
+
+    public string? Host { get; init; }
+
+    public int? Port { get; init; }
+
+    public bool? Enabled { get; init; }
+}
+
+/// <summary>Names one service, by key or name.</summary>
+public sealed record IpcServiceReference(string Service);

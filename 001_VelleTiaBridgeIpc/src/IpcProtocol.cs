@@ -93,7 +93,8 @@ internal static class WindowsPipeClient
             endpoint.Address,
             Rights,
             PipeOptions.Asynchronous,
-            TokenImpersonationLevel.Identification);
+            TokenImpersonationLevel.Identification,
+            HandleInheritability.None);
 
         try
         {

@@ -49,7 +49,11 @@ public static class IpcOperations
     public const string UpdateNow = "update.now";
 
     /// <summary>Every operation this protocol defines.</summary>
+#if NETFRAMEWORK
+    public static IReadOnlyCollection<string> All { get; } = new HashSet<string>(StringComparer.Ordinal)
+#else
     public static IReadOnlySet<string> All { get; } = new HashSet<string>(StringComparer.Ordinal)
+#endif
     {
         Status, ListServices, AddService, EditService, RemoveService, TestService, Enroll, SetAutoUpdate, UpdateNow,
     };
