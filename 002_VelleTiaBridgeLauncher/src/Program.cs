@@ -233,9 +233,14 @@ this.inner = inner;
 		/// </summary>
 		public IAgentProcessHandle? Current
 		{
-			// An exited handle reads as null, so the hangup forwarder never signals a worker that
-			// has exited. That process id may since belong to an unrelated process.
-			get { IAgentProcessHandle? handle = Volatile.Read(ref _current); return handle is { HasExited: true } ? null : handle; }
+			// An exited or already disposed handle reads as null, so the hangup forwarder never signals
+			// a worker that has exited. That process id may since belong to an unrelated process.
+			get
+			{
+				IAgentProcessHandle? handle = Volatile.Read(ref _current);
+				try { return handle is { HasExited: true } ? null : handle; }
+				catch (InvalidOperationException) { return null; }
+			}
 		}
 			
 		/// <summary>
