@@ -6,6 +6,7 @@ using VelleTia.Bridge.State;
 using VelleTia.Bridge.Tunnels;
 using VelleTia.Bridge.Updating;
 using VelleTia.Contracts.Enums;
+using VelleTia.Contracts.Loads;
 using VelleTia.Contracts.Messages;
 using VelleTia.Contracts.Messages.Common;
 using VelleTia.Contracts.Messages.AgentToServer;
@@ -218,17 +219,17 @@ public sealed class BridgeConnection : IControlSender
     internal Hello BuildHello()
     {
         return new Hello(
-            BridgeId: _identity.AgentId,
-            Version: AgentBuild.Version,
+            AgentId: _identity.AgentId,
+            AgentVersion: AgentBuild.Version,
             Os: OperatingSystem.IsWindows() ? AgentOs.Windows : AgentOs.Linux,
-            Arch: System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier,
+            Rid: System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier,
             Hostname: Environment.MachineName,
             LastSeqReceived: _lastSeqReceived,
             // Deferred until runs and backups exist for the Bridge to report on.
-            ActiveRuns: [],
+            Capabilities: [],
             LastUpdateFailure: _updates.LastFailure(),
             _updates.AllowsUnsignedUpdates,
-            Capabilities: ["reverse_tunnel"],
+            Features: [AgentFeatures.ReverseTunnel],
             UpdatesNeedApproval: _configuration.Current is { AutoUpdate: false } ? true : null);
     }
 
@@ -334,7 +335,7 @@ public sealed class BridgeConnection : IControlSender
                 // Set only after the ack is queued; the announce loop skips every signal until
                 // this is true, so services are reported only to a welcomed connection.
                 _welcomed = true;
-                _status.SetConnection(BridgeConnectionState.Connected, connectedAt: null, bridgeId: _identity.AgentId, restartRequiredVersion: null);
+                _status.SetConnection(BridgeConnectionState.Connected, bridgeId: _identity.AgentId);
                 _updates.FailureReported();
 
                 // After the state settles, so an answer already produced reaches the new server.
@@ -455,7 +456,7 @@ public sealed class BridgeConnection : IControlSender
             // The interval is read again on every pass, so a value set by the Welcome applies from
             // the next heartbeat onward.
             await Task.Delay(_heartbeat, _time, cancellationToken).ConfigureAwait(false);
-            await SendAsync(new Heartbeat(ActiveRuns: [], WorkerCpuPercent: 0, WorkerMemBytes: 0), cancellationToken).ConfigureAwait(false);
+            await SendAsync(new Heartbeat(RunningSteps: [], CpuPct: 0, QueueDepth: 0), cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -568,7 +569,7 @@ public sealed class BridgeConnection : IControlSender
     }
 
     private Task AckAsync(Guid messageId, CancellationToken cancellationToken) =>
-        SendAsync(new Ack(messageId, Status: AckStatus.Ok, Rejection: null), cancellationToken);
+        SendAsync(new Ack(messageId), cancellationToken);
 
     /// <summary>
     /// The payload of <paramref name="envelope"/>, with a failure to bind it reported as a

@@ -280,7 +280,7 @@ public sealed class BridgeIpcOperations
         // remaining outcomes become errors.
         return outcome.Status switch
         {
-            UpdateNowStatus.Requested or UpdateNowStatus.AlreadyDoing => new UpdateNowResult
+            UpdateNowStatus.Started or UpdateNowStatus.AlreadyInstalling => new UpdateNowResult
             {
                 Version = outcome.Version,
                 RequestedAt = DateTimeOffset.UtcNow,

@@ -32,12 +32,12 @@ public sealed class TunnelPump(TunnelOptions options, TimeProvider time)
         // fires and marks the end as Stopped.
         var ended = await Task.WhenAny(inbound, outbound, Task.Delay(-1, closed)).ConfigureAwait(false);
 
-        // The first task to finish decides the verdict; a task that threw counts as Failed, not as
+        // The first task to finish decides the verdict; a task that threw counts as Broken, not as
         // a clean close.
         var end = ReferenceEquals(ended, outbound)
-            ? (outbound.IsCompletedSuccessfully ? TunnelPumpEnd.TargetClosed : TunnelPumpEnd.Failed)
+            ? (outbound.IsCompletedSuccessfully ? TunnelPumpEnd.TargetClosed : TunnelPumpEnd.Broken)
             : ReferenceEquals(ended, inbound)
-                ? (inbound.IsCompletedSuccessfully ? TunnelPumpEnd.BrowserClosed : TunnelPumpEnd.Failed)
+                ? (inbound.IsCompletedSuccessfully ? TunnelPumpEnd.ClientClosed : TunnelPumpEnd.Broken)
                 : TunnelPumpEnd.Stopped;
 
         // Stop reading from the destination and wait for the outbound loop before closing the data socket.
@@ -109,7 +109,7 @@ public sealed class TunnelPump(TunnelOptions options, TimeProvider time)
         // close would throw, so it is skipped.
         if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
         {
-            // Failed and BrowserClosed send an empty description.
+            // Broken and ClientClosed send an empty description.
             var statement = end switch
             {
                 TunnelPumpEnd.TargetClosed => "The destination closed the connection.",

@@ -130,13 +130,13 @@ public sealed class BridgeUpdater
 
         switch (decision)
         {
-            case UpdateApprovalDecision.Same:
+            case UpdateApprovalDecision.None:
                 // Only clear the banner when nothing is being installed right now.
                 if (Volatile.Read(ref _installing) == 0)
                     _status.SetUpdate((BridgeUpdateState?)null);
                 return;
 
-            case UpdateApprovalDecision.Waiting:
+            case UpdateApprovalDecision.AwaitingApproval:
                 var pending = _approval.Pending!;
                 // Keeps the detail already shown for this version, such as the reason the last
                 // attempt failed, instead of blanking it.
@@ -149,7 +149,7 @@ public sealed class BridgeUpdater
                     cancellationToken).ConfigureAwait(false);
                 return;
 
-            case UpdateApprovalDecision.Install:
+            case UpdateApprovalDecision.InstallNow:
                 await StartAsync(update, approved: false, cancellationToken).ConfigureAwait(false);
                 return;
         }
