@@ -87,7 +87,7 @@ internal sealed partial class StatusCommand(BridgeCommandLine cli)
 
         var report = BridgeStatusReport.Build(
             state, configuration, configurationError, context.Configuration.Path,
-            File.Exists(context.Paths.CredentialFile), serviceRunning);
+            File.Exists(context.Paths.CredentialFile), serviceRunning, null, null);
 
         // When the service runs, or the state already says stopped or nothing, the file's state
         // stands as written.

@@ -4,7 +4,7 @@ namespace VelleTia.Bridge.Configuration;
 public interface IBridgeConfigurationSource
 {
     /// <summary>The configuration in effect.</summary>
-    BridgeConfiguration Current { get; }
+    BridgeConfiguration? Current { get; }
 
     /// <summary>Raised with the new configuration when it changes.</summary>
     event Action<BridgeConfiguration> Changed;

@@ -71,7 +71,7 @@ public sealed class BridgeHost
 
         Log.Logger = configuration.CreateLogger();
 
-        ILogger hostLog = Log.ForContext( "SourceContext", "VelleTia.Bridge" );
+        Serilog.ILogger hostLog = Log.ForContext( "SourceContext", "VelleTia.Bridge" );
 
         try
         {

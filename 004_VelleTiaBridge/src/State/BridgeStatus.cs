@@ -55,10 +55,10 @@ public sealed class BridgeStatus {
 			var result = state with {
 				Connection = connection,
 				Detail = detail,
-				Since = same ? state.Since : _time.GetUtcNow()
+				Since = same ? state.Since : _time.GetUtcNow(),
+				BridgeId = bridgeId ?? state.BridgeId,
+				ServerUrl = serverUrl ?? state.ServerUrl
 			};
-			result.BridgeId = bridgeId ?? state.BridgeId;
-			result.ServerUrl = serverUrl ?? state.ServerUrl;
 			return result;
 		});
 
@@ -67,10 +67,11 @@ public sealed class BridgeStatus {
 	/// </summary>
 	public void SetAssignments(IReadOnlyList<BridgeServiceAssignment> services, BridgeEntity? entity = null) =>
 		Update(state => {
-			var result = state with { };
-			result.Services = new([.. services.Select(BridgeServiceState.From)]);
-			result.ServicesAssignedAt = _time.GetUtcNow();
-			result.Entity = entity;
+			var result = state with {
+				Services = [.. services.Select(BridgeServiceState.From)],
+				ServicesAssignedAt = _time.GetUtcNow(),
+				Entity = entity
+			};
 			return result;
 		});
 

@@ -28,9 +28,9 @@ public static class BridgeStatusReport {
 					Host = service.Host,
 					Port = service.Port,
 					Enabled = service.Enabled,
-					Approval = assignment is null ? IpcApproval.Unknown : Map(assignment.Approval),
+					Approval = assignment is null ? IpcApproval.NotAnnounced : Map(assignment.Approval),
 					PelvoTorStatus = assignment?.Describe() ?? NotAnnounced,
-					ApprovalReason = assignment is { Approval: TunnelApproval.Denied } ? assignment.ApprovalReason : null,
+					ApprovalReason = assignment is { Approval: TunnelApproval.Rejected } ? assignment.ApprovalReason : null,
 					ServerEnabled = assignment?.ServerEnabled,
 					PublicPort = assignment?.PublicPort,
 					PublicAddress = assignment?.PublicAddress,
@@ -104,16 +104,16 @@ public static class BridgeStatusReport {
 	public static IpcUpdateStage Map(AgentUpdateStage stage) =>
 		stage switch {
 			AgentUpdateStage.Downloading => IpcUpdateStage.Downloading,
-			AgentUpdateStage.Installing => IpcUpdateStage.Installing,
-			AgentUpdateStage.Activating => IpcUpdateStage.Activating,
+			AgentUpdateStage.Verified => IpcUpdateStage.Verified,
+			AgentUpdateStage.Restarting => IpcUpdateStage.Restarting,
 			AgentUpdateStage.Failed => IpcUpdateStage.Failed,
-			_ => IpcUpdateStage.Pending
+			_ => IpcUpdateStage.AwaitingApproval
 		};
 
 	static IpcApproval Map(TunnelApproval approval) =>
 		approval switch {
 			TunnelApproval.Approved => IpcApproval.Approved,
-			TunnelApproval.Denied => IpcApproval.Denied,
+			TunnelApproval.Rejected => IpcApproval.Rejected,
 			_ => IpcApproval.Pending
 		};
 }
