@@ -16,7 +16,7 @@ internal sealed partial class StatusCommand
         output.WriteLine("Enrolled:     " + (status.Enrolled ? "yes" : "no") + (status.BridgeId is { } bridgeId ? $" (bridge {bridgeId})" : string.Empty));
         if (status.Entity is { } entity)
             output.WriteLine($"Entity:       {entity.Name} ({entity.Slug})");
-        output.WriteLine("Configuration: " + status.ConfigurationFile);
+        output.WriteLine("Config file:  " + status.ConfigurationFile);
         if (status.ConfigurationError is { } configurationError)
             output.WriteLine("              " + configurationError);
         output.WriteLine("Auto-update:  " + (status.AutoUpdate ? "on" : "off"));
