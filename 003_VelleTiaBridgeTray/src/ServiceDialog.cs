@@ -107,12 +107,13 @@ internal sealed class ServiceDialog : Form
 #pragma warning restore WFO2003
 
     /// <summary>
-    /// Sizes are reapplied on each DPI change because they were fixed in device pixels.
+    /// Mono has neither Control.LogicalToDeviceUnits nor Form.OnDpiChanged (a type overriding it cannot
+    /// load there), so the screen's DPI at construction scales the sizes and a later DPI change does not.
     /// </summary>
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    private new int LogicalToDeviceUnits(int value)
     {
-        base.OnDpiChanged(e);
-        ApplyDeviceSizes();
+        using var screen = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(value * screen.DpiX / 96);
     }
 
     private static Label Caption(string text) => new()

@@ -131,7 +131,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     5000,
                     "PelvoTor Bridge",
                     balloon,
-                    view.Icon == TrayState.Healthy ? ToolTipIcon.Info : ToolTipIcon.Warning);
+                    view.Icon == TrayIconKind.Connected ? ToolTipIcon.Info : ToolTipIcon.Warning);
             }
             Show(view);
         }

@@ -75,7 +75,7 @@ public sealed class ConfigurationModel(IBridgeIpcClient client)
     {
         null => ConnectionIndicator.Disconnected,
         { Connection: IpcConnectionState.NotEnrolled } or { Enrolled: false } => ConnectionIndicator.NotEnrolled,
-        { Connection: null or IpcConnectionState.Connecting or IpcConnectionState.Retrying } => ConnectionIndicator.Connecting,
+        { Connection: null or IpcConnectionState.Connecting or IpcConnectionState.Starting } => ConnectionIndicator.Connecting,
         { Connection: IpcConnectionState.Connected } => ConnectionIndicator.Connected,
         _ => ConnectionIndicator.Disconnected,
     };
@@ -120,9 +120,9 @@ public sealed class ConfigurationModel(IBridgeIpcClient client)
         : (Status.Connection switch
         {
             IpcConnectionState.Revoked => "Revoked by PelvoTor: enroll again",
-            IpcConnectionState.TargetMismatch => "Enrolled with another PelvoTor server",
+            IpcConnectionState.ServerMismatch => "Enrolled with another PelvoTor server",
             IpcConnectionState.NotConfigured => "No PelvoTor server is configured",
-            IpcConnectionState.ServiceUnavailable => "The Bridge service stopped",
+            IpcConnectionState.Stopped => "The Bridge service stopped",
             _ => "Disconnected from PelvoTor; retrying",
         }) + (Status.Detail is { Length: > 0 } detail ? ": " + detail : string.Empty);
 

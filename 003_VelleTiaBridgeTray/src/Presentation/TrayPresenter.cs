@@ -12,9 +12,10 @@ public static class TrayPresenter
     public const string ServiceNotRunning = "Service not running";
     public const string OlderVersionAssigned = "PelvoTor assigned an older version of the PelvoTor Bridge.";
     /// <summary>
-    /// Upper length for the tooltip text, which Tooltip cuts down to with a trailing ellipsis.
+    /// Upper length for the tooltip text, which Tooltip cuts down to with a trailing ellipsis: the most
+    /// NotifyIcon.Text takes on .NET Framework and Mono (a longer text throws).
     /// </summary>
-    public const int MaxTooltip = 127;
+    public const int MaxTooltip = 63;
 
     /// <summary>
     /// What the tray should show for this answer. A null status is the service
@@ -32,11 +33,11 @@ public static class TrayPresenter
         (TrayIconKind Icon, string Headline) state = status.Connection switch
         {
             IpcConnectionState.Connected => (TrayIconKind.Connected, Connected(status)),
-            IpcConnectionState.Enrolling or IpcConnectionState.NotEnrolled
+            IpcConnectionState.NotConfigured or IpcConnectionState.NotEnrolled
                 => (TrayIconKind.Attention, "Not enrolled with PelvoTor"),
             IpcConnectionState.Revoked => (TrayIconKind.Error, "Revoked by PelvoTor: enroll again"),
-            IpcConnectionState.DifferentServer => (TrayIconKind.Error, "Enrolled with another PelvoTor server"),
-            IpcConnectionState.Backoff => (TrayIconKind.Attention, "Disconnected from PelvoTor; retrying"),
+            IpcConnectionState.ServerMismatch => (TrayIconKind.Error, "Enrolled with another PelvoTor server"),
+            IpcConnectionState.Disconnected => (TrayIconKind.Attention, "Disconnected from PelvoTor; retrying"),
             IpcConnectionState.Stopped => (TrayIconKind.Error, "Stopped"),
             _ => (TrayIconKind.Attention, "Connecting to PelvoTor"),
         };
@@ -93,7 +94,7 @@ public static class TrayPresenter
 
         return service.Approval switch
         {
-            IpcApproval.None => new TunnelStatus("Not announced yet", TrayIconKind.ServiceDown,
+            IpcApproval.NotAnnounced => new TunnelStatus("Not announced yet", TrayIconKind.ServiceDown,
                 "PelvoTor has not answered for this service yet."),
             IpcApproval.Rejected => new TunnelStatus(
                 string.IsNullOrEmpty(service.ApprovalReason) ? "Rejected by PelvoTor" : $"Rejected: {service.ApprovalReason}",
@@ -165,8 +166,8 @@ public static class TrayPresenter
     static string Tooltip(string headline)
     {
         var tip = $"PelvoTor Bridge: {headline}";
-        // Keeps the tooltip within MaxTooltip: a 200-character tip becomes its first 124
-        // characters plus "...", exactly 127 in all.
+        // Keeps the tooltip within MaxTooltip: a 200-character tip becomes its first 60
+        // characters plus "...", exactly 63 in all.
         return tip.Length > MaxTooltip ? tip[..(MaxTooltip - 3)] + "..." : tip;
     }
 }
