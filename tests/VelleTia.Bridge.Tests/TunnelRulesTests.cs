@@ -10,6 +10,7 @@ using Xunit;
 
 namespace VelleTia.Bridge.Tests;
 
+[Collection(BridgeFolder.Alone)]
 public sealed class TunnelRulesTests
 {
     public enum Target { Listening, Closed, UnknownHost, NotAnswering }
