@@ -57,8 +57,8 @@ public sealed class BridgeJobsTests
         }
         finally
         {
-            if (!service.HasExited)
-                service.Kill(entireProcessTree: true);
+            service.Kill(entireProcessTree: true);
+            service.WaitForExit();
         }
 
         var stopped = await bridge.RunAsync("status");
@@ -141,8 +141,8 @@ public sealed class BridgeJobsTests
         }
         finally
         {
-            if (!service.HasExited)
-                service.Kill(entireProcessTree: true);
+            service.Kill(entireProcessTree: true);
+            service.WaitForExit();
         }
 
         Assert.Equal(0, service.ExitCode);
