@@ -177,6 +177,8 @@ async Task RunLinkAsync(Link link)
             return;
         }
         lock (device) device.Hellos.Add(hello);
+        // A version the bridge reports as failed (rolled back) is not assigned again.
+        if (hello.LastUpdateFailure is { } failed && update?.Version == failed.Version) update = null;
         Interlocked.Exchange(ref device.Link, link)?.Abort();
         log.LogInformation("{Id} connected from {Host}, version {Version}.", device.Id, hello.Hostname, hello.AgentVersion);
         await link.SendAsync(new Ack(first.Id));
