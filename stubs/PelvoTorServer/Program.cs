@@ -6,7 +6,7 @@
 // Start: dotnet run --project stubs/PelvoTorServer -- --urls http://127.0.0.1:5080 --codes CODE1,CODE2
 //          [--agent-codes CODE3] [--token-seconds 300] [--heartbeat-seconds 15] [--state FILE]
 // --codes are bridge enrollment codes, --agent-codes codes made for an agent (a bridge gets them refused as the wrong
-// kind); each is usable once. --state keeps the enrolled bridges and spent codes across restarts of the stand-in.
+// kind); each is usable once. --state keeps the enrolled bridges, spent codes and tokens across restarts of the stand-in.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -52,6 +52,8 @@ if (statePath is not null && File.Exists(statePath) && NowContractsJson.Deserial
     spent.AddRange(saved.Spent);
     spent.ForEach(code => codes.Remove(code));
     foreach (var d in saved.Devices) devices[d.Id] = new Device(d.Id, d.Secret, d.Hostname, d.Kind) { Revoked = d.Revoked };
+    // Issued tokens stay valid across a restart, as a real server's signed tokens do.
+    foreach (var g in saved.Tokens ?? []) if (devices.TryGetValue(g.Device, out var d)) grants[g.Token] = new Grant(d, g.ExpiresAt);
 }
 log.LogInformation("Stand-in PelvoTor server: {Codes} unspent code(s), {Devices} enrolled device(s), tokens live {Seconds}s.", codes.Count, devices.Count, tokenLifetime.TotalSeconds);
 
@@ -90,6 +92,7 @@ app.MapPost(AgentIdentity.TokenPath, async (HttpContext http) =>
     var token = RandomHex();
     grants[token] = new Grant(device, now + tokenLifetime);
     Interlocked.Increment(ref device.Tokens);
+    lock (codes) Save();
     return Results.Json(new AgentTokenResponse(token, AgentIdentity.TokenType, (int)tokenLifetime.TotalSeconds), json);
 });
 
@@ -251,7 +254,7 @@ List<BridgeServiceAssignment> Assign(Device device, IReadOnlyList<BridgeService>
                 _ = AcceptAsync(device, published);
             }
             published.Service = service;
-            assigned.Add(new BridgeServiceAssignment(service.ServiceKey, published.TargetId, TunnelApproval.Approved, service.Enabled, published.Port, "127.0.0.1"));
+            assigned.Add(new BridgeServiceAssignment(service.ServiceKey, published.TargetId, TunnelApproval.Approved, service.Enabled, published.Port));
         }
         device.Services = services;
         log.LogInformation("{Id} announced {Count} service(s): {Ports}.", device.Id, services.Count, string.Join(", ", services.Select(s => $"'{s.Name}' on 127.0.0.1:{device.Published[s.ServiceKey].Port}")));
@@ -377,7 +380,8 @@ IResult Refuse(string error) => Results.Json(new AgentIdentityError(error), json
 void Save()
 {
     if (statePath is null) return;
-    var state = new Saved(spent, devices.Values.Select(d => new SavedDevice(d.Id, d.Secret, d.Hostname, d.Kind, d.Revoked)).ToList());
+    var state = new Saved(spent, devices.Values.Select(d => new SavedDevice(d.Id, d.Secret, d.Hostname, d.Kind, d.Revoked)).ToList(),
+        grants.Select(g => new SavedToken(g.Key, g.Value.Device.Id, g.Value.ExpiresAt)).ToList());
     File.WriteAllText(statePath + ".tmp", NowContractsJson.Serialize(state));
     File.Move(statePath + ".tmp", statePath, overwrite: true);
 }
@@ -501,4 +505,5 @@ sealed record TunnelRecord(Guid Id, Guid ServiceKey, int PublicPort, string? Cli
 sealed record Grant(Device Device, DateTimeOffset ExpiresAt);
 sealed record AssignedUpdate(string Version, string Path, string Sha256);
 sealed record SavedDevice(Guid Id, string Secret, string Hostname, DeviceKind Kind, bool Revoked);
-sealed record Saved(List<string> Spent, List<SavedDevice> Devices);
+sealed record SavedToken(string Token, Guid Device, DateTimeOffset ExpiresAt);
+sealed record Saved(List<string> Spent, List<SavedDevice> Devices, List<SavedToken>? Tokens);

@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.Sockets;
+using VelleTia.Bridge.Tunnels;
+
+namespace VelleTia.Bridge.Tests;
+
+public sealed class OnlineTunnelTests
+{
+    [Fact]
+    public async Task A_client_reaches_the_service_through_the_bridge_and_a_disabled_service_or_one_past_the_cap_is_refused()
+    {
+        await using var bridge = new OnlineBridge();
+        await bridge.StartServerAsync("--codes B1");
+        await bridge.EnrollAsync("B1");
+        var echo = bridge.StartEcho().ToString();
+        await bridge.CliAsync("services", "add", "--name", "echo", "--host", "127.0.0.1", "--port", echo);
+        await bridge.CliAsync("services", "add", "--name", "off", "--host", "127.0.0.1", "--port", echo, "--disabled");
+        bridge.StartService();
+        var ports = (await bridge.StatusAsync(s => s.Services.All(x => x.PublicPort is not null))).Services.Select(s => s.PublicPort!.Value).ToArray();
+
+        using (var client = await EchoedAsync(ports[0]))
+            Assert.Equal(1, (await bridge.StatusAsync(s => s.OpenSessions == 1)).Services[0].OpenSessions);
+        // The client left: the stand-in sends CloseTunnel and the bridge ends its side.
+        await bridge.StatusAsync(s => s.OpenSessions == 0);
+
+        await RefusedAsync(ports[1]);
+        Assert.Contains("'off' is switched off", (await bridge.StatusAsync(s => s.LastTunnelRefusal is not null)).LastTunnelRefusal!.Message);
+
+        var open = new List<TcpClient>();
+        for (var i = 0; i < new TunnelOptions().MaxConcurrent; i++)
+            open.Add(await EchoedAsync(ports[0]));
+        await RefusedAsync(ports[0]);
+        // Close codes of the tunnels' data sockets: ended by CloseTunnel, refused as disabled, refused past the cap.
+        static int?[] Ends(System.Text.Json.Nodes.JsonNode d) => [.. d["tunnels"]!.AsArray().Select(t => (int?)t!["close_status"]).Where(s => s is not null).Distinct().Order()];
+        await bridge.DeviceAsync(d => Ends(d) is [1000, 4001, 4002]);
+        open.ForEach(client => client.Dispose());
+    }
+
+    private static async Task<TcpClient> EchoedAsync(int port)
+    {
+        var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        await client.GetStream().WriteAsync("ping"u8.ToArray());
+        var back = new byte[4];
+        await client.GetStream().ReadExactlyAsync(back);
+        Assert.Equal("ping"u8.ToArray(), back);
+        return client;
+    }
+
+    private static async Task RefusedAsync(int port)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        await client.GetStream().WriteAsync("ping"u8.ToArray());
+        try { Assert.Equal(0, await client.GetStream().ReadAsync(new byte[4])); }
+        catch (IOException) { }
+    }
+}
