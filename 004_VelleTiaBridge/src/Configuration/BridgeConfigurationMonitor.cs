@@ -66,12 +66,15 @@ public sealed class BridgeConfigurationMonitor : IBridgeConfigurationSource, IHo
             if (previous is not null)
                 CloseInvalidated(previous, loaded);
 
-            if (loaded is null || (previous is not null && Same(previous, loaded)))
+            if (loaded is null)
                 return;
 
-            _logger.LogInformation(
-                "Configuration {Path} loaded: server {Server}, {Count} service(s), automatic updates {AutoUpdate}.",
-                _store.Path, loaded.ServerUrl ?? "(none)", loaded.Services.Count, loaded.AutoUpdate ? "on" : "off");
+            if (previous is null || !Same(previous, loaded))
+                _logger.LogInformation(
+                    "Configuration {Path} loaded: server {Server}, {Count} service(s), automatic updates {AutoUpdate}.",
+                    _store.Path, loaded.ServerUrl ?? "(none)", loaded.Services.Count, loaded.AutoUpdate ? "on" : "off");
+            // A rewrite with the same settings is still raised: enrollment rewrites the file when it
+            // replaces the identity beside it, and the service loop then drops the old one.
             Changed?.Invoke(loaded);
         }
     }
