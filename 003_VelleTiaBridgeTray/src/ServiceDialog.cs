@@ -116,7 +116,7 @@ internal sealed class ServiceDialog : Form
         return (int)Math.Round(value * screen.DpiX / 96);
     }
 
-    private static Label Caption(string text) => new()
+    internal static Label Caption(string text) => new()
     {
         Text = text,
         AutoSize = true,
