@@ -112,10 +112,13 @@ public static class BridgeLauncher
 			builder.Services.AddWindowsService(options => options.ServiceName = Product.WindowsServiceName);
 			builder.Services.AddSystemd();
 			builder.Services.AddSerilog(Log.Logger);
+			LaunchSupervisorOptions options = settings.GetSection(LauncherSection).Get<LaunchSupervisorOptions>() ?? new LaunchSupervisorOptions();
+			// The host waits out the supervisor's grace period and the kill that may follow it.
+			builder.Services.Configure<HostOptions>(host => host.ShutdownTimeout = options.StopGracePeriod + TimeSpan.FromSeconds(10));
 			AddBridgeLauncher(
 				builder.Services,
 				layout,
-				settings.GetSection(LauncherSection).Get<LaunchSupervisorOptions>() ?? new LaunchSupervisorOptions(),
+				options,
 				AuthenticodePolicy.FromSettings(
 					settings.GetValue<bool>("Update:AllowUnsigned"),
 					settings["Update:AuthenticodeSigner"],

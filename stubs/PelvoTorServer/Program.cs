@@ -256,7 +256,7 @@ List<BridgeServiceAssignment> Assign(Device device, IReadOnlyList<BridgeService>
                 _ = AcceptAsync(device, published);
             }
             published.Service = service;
-            assigned.Add(new BridgeServiceAssignment(service.ServiceKey, published.TargetId, TunnelApproval.Approved, service.Enabled, published.Port));
+            assigned.Add(new BridgeServiceAssignment(service.ServiceKey, published.TargetId, TunnelApproval.Approved, ServerEnabled: true, published.Port));
         }
         device.Services = services;
         log.LogInformation("{Id} announced {Count} service(s): {Ports}.", device.Id, services.Count, string.Join(", ", services.Select(s => $"'{s.Name}' on 127.0.0.1:{device.Published[s.ServiceKey].Port}")));

@@ -21,6 +21,6 @@ public sealed class OnlineServicesTests
         var device = await bridge.DeviceAsync();
         Assert.True((int)device["received"]!["bridge_services_reported"]! >= 2);
         Assert.Equal(device["services"]!.AsArray().Select(s => (int?)s!["public_port"]), status.Services.Select(s => s.PublicPort));
-        Assert.Equal([true, false], status.Services.Select(s => s.ServerEnabled));
+        Assert.Equal([(true, true), (false, true)], status.Services.Select(s => (s.Enabled, s.ServerEnabled == true)));
     }
 }
