@@ -99,9 +99,7 @@ public static class IpcFrames
 public sealed class BridgeIpcClient(IpcEndpoint endpoint) : IBridgeIpcClient
 {
     /// <summary>How long a connect may take before the service counts as not answering.</summary>
-    public static TimeSpan ConnectTimeout { get; } = TimeSpan.FromSeconds(5);
-
-    public IpcEndpoint Endpoint => endpoint;
+    private static TimeSpan ConnectTimeout { get; } = TimeSpan.FromSeconds(5);
 
     public Task<BridgeStatusInfo> GetStatusAsync(CancellationToken cancellationToken = default) =>
         SendAsync<BridgeStatusInfo>(IpcOperations.Status, null, cancellationToken);

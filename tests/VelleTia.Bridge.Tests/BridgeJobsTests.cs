@@ -46,9 +46,9 @@ public sealed class BridgeJobsTests
         using var service = bridge.StartProcess(stopOnStdin: false);
         try
         {
-            await bridge.WaitForAsync(status => status.Connection == IpcConnectionState.NotConfigured);
+            await bridge.StatusAsync(status => status.Connection == IpcConnectionState.NotConfigured);
             new BridgeConfigurationStore(bridge.Config).Save(new BridgeConfiguration { ServerUrl = "http://127.0.0.1:9" });
-            await bridge.WaitForAsync(status => status.Connection == IpcConnectionState.NotEnrolled);
+            await bridge.StatusAsync(status => status.Connection == IpcConnectionState.NotEnrolled);
             Assert.Contains("Connection:   not enrolled", (await bridge.RunAsync("status")).Output);
 
             // What Ctrl-C does: the host stops the same way on SIGINT and SIGTERM (a background run may ignore SIGINT).
@@ -127,14 +127,14 @@ public sealed class BridgeJobsTests
         using var service = bridge.StartProcess(stopOnStdin: true);
         try
         {
-            await bridge.WaitForAsync(status => status.Connection == IpcConnectionState.NotConfigured);
+            await bridge.StatusAsync(status => status.Connection == IpcConnectionState.NotConfigured);
             File.WriteAllText(target, """{ "server_url": "http://127.0.0.1:9" }""");
             Assert.Equal(0, BridgeFolder.kill(service.Id, 1));
-            await bridge.WaitForAsync(status => status.ServerUrl == "http://127.0.0.1:9");
+            await bridge.StatusAsync(status => status.ServerUrl == "http://127.0.0.1:9");
 
             File.Delete(bridge.Config);
             bridge.Write(("db", 5432));
-            await bridge.WaitForAsync(status => status.Services.Count == 1);
+            await bridge.StatusAsync(status => status.Services.Count == 1);
 
             service.StandardInput.Close();
             await service.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(15));
@@ -169,7 +169,7 @@ public sealed class BridgeJobsTests
 }
 
 /// <summary>A temporary configuration, data folder and control socket, and the ways to run the bridge on them.</summary>
-internal sealed class BridgeFolder : IDisposable
+internal class BridgeFolder : IDisposable
 {
     /// <summary>Tests with short deadlines run after the others, alone: services starting beside them can make them miss.</summary>
     public const string Alone = "alone";
@@ -210,6 +210,9 @@ internal sealed class BridgeFolder : IDisposable
         return host;
     }
 
+    /// <summary>The process <see cref="StartProcess"/> started last.</summary>
+    protected Process? Service { get; private set; }
+
     /// <summary>The built program as the service: no command, the locations from the environment.</summary>
     public Process StartProcess(bool stopOnStdin)
     {
@@ -224,30 +227,23 @@ internal sealed class BridgeFolder : IDisposable
         start.Environment.Remove("VELLETIA_STOP_ON_STDIN");
         if (stopOnStdin)
             start.Environment["VELLETIA_STOP_ON_STDIN"] = "1";
-        var process = Process.Start(start)!;
+        var process = Service = Process.Start(start)!;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         return process;
     }
 
-    /// <summary>Asks the running service for its status until it satisfies <paramref name="condition"/>.</summary>
-    public async Task WaitForAsync(Func<BridgeStatusInfo, bool> condition)
+    /// <summary>The service's status over its IPC once <paramref name="until"/> holds.</summary>
+    public async Task<BridgeStatusInfo> StatusAsync(Func<BridgeStatusInfo, bool> until)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (true)
+        BridgeStatusInfo? status = null;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(200))
         {
-            try
-            {
-                if (condition(await Client.GetStatusAsync()))
-                    return;
-            }
-            catch (BridgeServiceUnavailableException) when (DateTime.UtcNow < deadline)
-            {
-            }
-
-            Assert.True(DateTime.UtcNow < deadline, "The service did not reach the expected status.");
-            await Task.Delay(100);
+            try { status = await Client.GetStatusAsync(); }
+            catch (BridgeServiceUnavailableException) { continue; }
+            if (until(status)) return status;
         }
+        throw new TimeoutException($"Status never matched; last: {status?.Connection} {status?.Detail}");
     }
 
     [DllImport("libc")]

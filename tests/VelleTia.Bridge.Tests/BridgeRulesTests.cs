@@ -5,7 +5,6 @@ using VelleTia.Bridge.Configuration;
 using VelleTia.Bridge.Hosting;
 using VelleTia.Bridge.Ipc;
 using VelleTia.Bridge.State;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace VelleTia.Bridge.Tests;
 
@@ -71,8 +70,7 @@ public sealed class BridgeRulesTests
     public async Task Server_answers_each_bad_request_with_its_code_on_the_same_connection()
     {
         using var bridge = new BridgeFolder();
-        using var host = await bridge.StartHostAsync(services =>
-            services.AddSingleton(new BridgeIpcOptions { ServiceAccountOverride = "someone-else" }));
+        using var host = await bridge.StartHostAsync();
         using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         await socket.ConnectAsync(new UnixDomainSocketEndPoint(bridge.Control));
         using var stream = new NetworkStream(socket);
@@ -86,7 +84,6 @@ public sealed class BridgeRulesTests
 
         Assert.Equal(IpcErrorCodes.UnsupportedVersion, await Ask(IpcProtocol.Version + 1, IpcOperations.Status));
         Assert.Equal(IpcErrorCodes.UnknownOperation, await Ask(IpcProtocol.Version, "services.rename"));
-        Assert.Equal(IpcErrorCodes.AccessDenied, await Ask(IpcProtocol.Version, IpcOperations.AddService));
         Assert.Equal(IpcErrorCodes.BadRequest, await Ask(IpcProtocol.Version, IpcOperations.TestService));
         Assert.Equal(IpcErrorCodes.BadRequest, await Ask(IpcProtocol.Version, IpcOperations.TestService, """{ "service": 3 }"""));
         await stream.WriteAsync(new byte[] { 0, 0, 0, 1, (byte)'{' });

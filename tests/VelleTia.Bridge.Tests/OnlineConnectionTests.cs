@@ -10,7 +10,7 @@ public sealed class OnlineConnectionTests
         await using var bridge = new OnlineBridge();
         await bridge.StartServerAsync("--codes B1 --token-seconds 30 --heartbeat-seconds 1");
         await bridge.EnrollAsync("B1");
-        bridge.StartService();
+        bridge.StartProcess(stopOnStdin: false);
 
         var status = await bridge.StatusAsync(s => s.Connection == IpcConnectionState.Connected);
         // The bridge looks at its token every 15 s (a renewed one is presented with ReAuth); the Welcome's heartbeat applies after the first.

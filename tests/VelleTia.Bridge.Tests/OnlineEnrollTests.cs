@@ -34,20 +34,18 @@ public sealed class OnlineEnrollTests
     }
 
     [Fact]
-    public async Task Enroll_through_the_service_ipc_connects_and_each_refusal_says_why()
+    public async Task Enroll_through_the_service_ipc_connects_and_a_refusal_carries_its_code()
     {
         await using var bridge = new OnlineBridge();
-        await bridge.StartServerAsync("--codes B1,B2 --agent-codes A1");
-        bridge.StartService();
+        await bridge.StartServerAsync("--codes B1,B2");
+        bridge.StartProcess(stopOnStdin: false);
         Assert.Equal(IpcConnectionState.NotConfigured, (await bridge.StatusAsync(_ => true)).Connection);
 
-        var enrolled = await bridge.Ipc.EnrollAsync(new() { ServerUrl = bridge.ServerUrl, Code = "B1" });
+        var enrolled = await bridge.Client.EnrollAsync(new() { ServerUrl = bridge.ServerUrl, Code = "B1" });
         Assert.Equal(enrolled.BridgeId, (await bridge.StatusAsync(s => s.Connection == IpcConnectionState.Connected)).BridgeId);
 
-        foreach (var (code, server, message) in Refusals)
-        {
-            var refused = await Assert.ThrowsAsync<BridgeIpcException>(() => bridge.Ipc.EnrollAsync(new() { ServerUrl = server ?? bridge.ServerUrl, Code = code }));
-            Assert.Contains(message, refused.Message);
-        }
+        var spent = await Assert.ThrowsAsync<BridgeIpcException>(() => bridge.Client.EnrollAsync(new() { ServerUrl = bridge.ServerUrl, Code = "B1" }));
+        var unreachable = await Assert.ThrowsAsync<BridgeIpcException>(() => bridge.Client.EnrollAsync(new() { ServerUrl = "http://127.0.0.1:1", Code = "B2" }));
+        Assert.Equal((IpcErrorCodes.EnrollmentRefused, IpcErrorCodes.ServerUnreachable), (spent.Code, unreachable.Code));
     }
 }

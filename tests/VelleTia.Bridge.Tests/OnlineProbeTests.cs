@@ -16,9 +16,9 @@ public sealed class OnlineProbeTests
         closed.Start();
         var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
-        await bridge.CliAsync("services", "add", "--name", "up", "--host", "127.0.0.1", "--port", bridge.StartEcho().ToString());
-        await bridge.CliAsync("services", "add", "--name", "down", "--host", "127.0.0.1", "--port", closedPort.ToString());
-        bridge.StartService();
+        await bridge.RunAsync("services", "add", "--name", "up", "--host", "127.0.0.1", "--port", bridge.StartEcho().ToString());
+        await bridge.RunAsync("services", "add", "--name", "down", "--host", "127.0.0.1", "--port", closedPort.ToString());
+        bridge.StartProcess(stopOnStdin: false);
 
         var services = (await bridge.StatusAsync(s => s.Services.All(x => x.Approval == IpcApproval.Approved))).Services;
         var up = await bridge.ControlAsync($"/control/probe?service={services[0].ServiceKey}");

@@ -10,7 +10,7 @@ public sealed class OnlineRevocationTests
         await using var bridge = new OnlineBridge();
         await bridge.StartServerAsync("--codes B1,B2,B3");
         await bridge.EnrollAsync("B1");
-        bridge.StartService();
+        bridge.StartProcess(stopOnStdin: false);
         var first = (await bridge.StatusAsync(s => s.Connection == IpcConnectionState.Connected)).BridgeId;
 
         await bridge.ControlAsync($"/control/revoke?bridge={first}");

@@ -10,13 +10,13 @@ public sealed class OnlineServicesTests
         await using var bridge = new OnlineBridge();
         await bridge.StartServerAsync("--codes B1");
         await bridge.EnrollAsync("B1");
-        await bridge.CliAsync("services", "add", "--name", "web", "--host", "127.0.0.1", "--port", "8080");
-        bridge.StartService();
+        await bridge.RunAsync("services", "add", "--name", "web", "--host", "127.0.0.1", "--port", "8080");
+        bridge.StartProcess(stopOnStdin: false);
 
         var web = Assert.Single((await bridge.StatusAsync(s => s.Services.All(x => x.Approval == IpcApproval.Approved))).Services);
         Assert.Equal((int)(await bridge.DeviceAsync())["services"]![0]!["public_port"]!, web.PublicPort);
 
-        await bridge.CliAsync("services", "add", "--name", "db", "--host", "127.0.0.1", "--port", "5432", "--disabled");
+        await bridge.RunAsync("services", "add", "--name", "db", "--host", "127.0.0.1", "--port", "5432", "--disabled");
         var status = await bridge.StatusAsync(s => s.Services.Count == 2 && s.Services.All(x => x.PublicPort is not null));
         var device = await bridge.DeviceAsync();
         Assert.True((int)device["received"]!["bridge_services_reported"]! >= 2);

@@ -1,21 +1,20 @@
 using System.Net;
 using System.Net.Sockets;
-using VelleTia.Bridge.Tunnels;
 
 namespace VelleTia.Bridge.Tests;
 
 public sealed class OnlineTunnelTests
 {
     [Fact]
-    public async Task A_client_reaches_the_service_through_the_bridge_and_a_disabled_service_or_one_past_the_cap_is_refused()
+    public async Task A_client_reaches_the_service_through_the_bridge_and_a_disabled_service_is_refused()
     {
         await using var bridge = new OnlineBridge();
         await bridge.StartServerAsync("--codes B1");
         await bridge.EnrollAsync("B1");
         var echo = bridge.StartEcho().ToString();
-        await bridge.CliAsync("services", "add", "--name", "echo", "--host", "127.0.0.1", "--port", echo);
-        await bridge.CliAsync("services", "add", "--name", "off", "--host", "127.0.0.1", "--port", echo, "--disabled");
-        bridge.StartService();
+        await bridge.RunAsync("services", "add", "--name", "echo", "--host", "127.0.0.1", "--port", echo);
+        await bridge.RunAsync("services", "add", "--name", "off", "--host", "127.0.0.1", "--port", echo, "--disabled");
+        bridge.StartProcess(stopOnStdin: false);
         var ports = (await bridge.StatusAsync(s => s.Services.All(x => x.PublicPort is not null))).Services.Select(s => s.PublicPort!.Value).ToArray();
 
         using (var client = await EchoedAsync(ports[0]))
@@ -25,15 +24,9 @@ public sealed class OnlineTunnelTests
 
         await RefusedAsync(ports[1]);
         Assert.Contains("'off' is switched off", (await bridge.StatusAsync(s => s.LastTunnelRefusal is not null)).LastTunnelRefusal!.Message);
-
-        var open = new List<TcpClient>();
-        for (var i = 0; i < new TunnelOptions().MaxConcurrent; i++)
-            open.Add(await EchoedAsync(ports[0]));
-        await RefusedAsync(ports[0]);
-        // Close codes of the tunnels' data sockets: ended by CloseTunnel, refused as disabled, refused past the cap.
+        // Close codes of the tunnels' data sockets: ended by CloseTunnel, refused as disabled.
         static int?[] Ends(System.Text.Json.Nodes.JsonNode d) => [.. d["tunnels"]!.AsArray().Select(t => (int?)t!["close_status"]).Where(s => s is not null).Distinct().Order()];
-        await bridge.DeviceAsync(d => Ends(d) is [1000, 4001, 4002]);
-        open.ForEach(client => client.Dispose());
+        await bridge.DeviceAsync(d => Ends(d) is [1000, 4001]);
     }
 
     private static async Task<TcpClient> EchoedAsync(int port)

@@ -6,7 +6,6 @@ using VelleTia.Bridge.State;
 using VelleTia.Bridge.Tunnels;
 using VelleTia.Bridge.Updating;
 using VelleTia.Contracts.Enums;
-using VelleTia.Contracts.Loads;
 using VelleTia.Contracts.Messages;
 using VelleTia.Contracts.Messages.Common;
 using VelleTia.Contracts.Messages.AgentToServer;
@@ -229,7 +228,7 @@ public sealed class BridgeConnection : IControlSender
             Capabilities: [],
             LastUpdateFailure: _updates.LastFailure(),
             _updates.AllowsUnsignedUpdates,
-            Features: [AgentFeatures.ReverseTunnel],
+            Features: ["reverse_tunnel"],
             UpdatesNeedApproval: _configuration.Current is { AutoUpdate: false } ? true : null);
     }
 

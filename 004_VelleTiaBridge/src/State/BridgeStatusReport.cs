@@ -103,7 +103,6 @@ public static class BridgeStatusReport {
 
 	public static IpcUpdateStage Map(AgentUpdateStage stage) =>
 		stage switch {
-			AgentUpdateStage.AwaitingApproval => IpcUpdateStage.AwaitingApproval,
 			AgentUpdateStage.Downloading => IpcUpdateStage.Downloading,
 			AgentUpdateStage.Verified => IpcUpdateStage.Verified,
 			AgentUpdateStage.Restarting => IpcUpdateStage.Restarting,
