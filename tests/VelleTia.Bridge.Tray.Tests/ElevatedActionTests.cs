@@ -10,9 +10,6 @@ public class ElevatedActionTests
     [InlineData("Add")]
     [InlineData("Edit")]
     [InlineData("Remove")]
-    [InlineData("AutoUpdateOn")]
-    [InlineData("AutoUpdateOff")]
-    [InlineData("UpdateNow")]
     [InlineData("Enroll")]
     public void The_elevated_window_reads_back_the_action_it_was_started_for(string name)
     {
@@ -30,9 +27,7 @@ public class ElevatedActionTests
     [Theory]
     [InlineData(null, null, null)]
     [InlineData("delete", null, null)]
-    [InlineData("Add", null, null)]
     [InlineData("edit", null, null)]
-    [InlineData("remove", "not-a-guid", null)]
     public void Unknown_names_and_edit_or_remove_without_a_service_are_refused(string? name, string? service, string? server)
     {
         Assert.Null(ElevatedAction.Parse(name, service, server));

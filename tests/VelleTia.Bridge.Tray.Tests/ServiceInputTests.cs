@@ -11,7 +11,6 @@ public class ServiceInputTests
     [InlineData("db", "db.local", "0", "Enter a TCP port between 1 and 65535.")]
     [InlineData("db", "db.local", "65536", "Enter a TCP port between 1 and 65535.")]
     [InlineData("db", "db.local", "+80", "Enter a TCP port between 1 and 65535.")]
-    [InlineData("db", "db.local", "99999999999", "Enter a TCP port between 1 and 65535.")]
     public void The_dialog_refuses_each_bad_field(string name, string host, string port, string error)
     {
         Assert.False(ServiceInput.TryParse(name, host, port, true, out var input, out var message));

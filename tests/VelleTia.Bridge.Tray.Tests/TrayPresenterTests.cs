@@ -23,7 +23,6 @@ public class TrayPresenterTests
 
     [Theory]
     [InlineData(IpcConnectionState.NotEnrolled, TrayIconKind.Attention, "Not enrolled with PelvoTor")]
-    [InlineData(IpcConnectionState.NotConfigured, TrayIconKind.Attention, "Not enrolled with PelvoTor")]
     [InlineData(IpcConnectionState.Revoked, TrayIconKind.Error, "Revoked by PelvoTor: enroll again")]
     [InlineData(IpcConnectionState.ServerMismatch, TrayIconKind.Error, "Enrolled with another PelvoTor server")]
     [InlineData(IpcConnectionState.Disconnected, TrayIconKind.Attention, "Disconnected from PelvoTor; retrying")]

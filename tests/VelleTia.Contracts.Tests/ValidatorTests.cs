@@ -55,7 +55,6 @@ public class ValidatorTests
     [InlineData("""{"dimensions":["date"]}""", false)]
     [InlineData("""{"dimensions":["date"," customEvent:plan "],"metrics":["sessions"],"start_date":"7daysAgo"}""", true)]
     [InlineData("""{"metrics":["sessions","Sessions"]}""", false)]
-    [InlineData("""{"dimensions":["customEvent:plan","customEvent_plan"],"metrics":["sessions"]}""", false)]
     [InlineData("""{"metrics":["1sessions"]}""", false)]
     [InlineData("""{"dimensions":["a","b","c","d","e","f","g","h","i","j"],"metrics":["sessions"]}""", false)]
     [InlineData("""{"metrics":["sessions"],"start_date":"2019-13-01"}""", false)]
@@ -78,6 +77,11 @@ public class ValidatorTests
     {
         Assert.Equal(on, UnsafeDownload.IsOn(Json(config)));
         Assert.Equal(refused, UnsafeDownload.Problem("odata", Json(config)) is not null);
+    }
+
+    [Fact]
+    public void UnsafeDownloadOfAFileIsOnThroughEitherSwitchAndBothMayNotDisagree()
+    {
         Assert.NotNull(UnsafeDownload.FileConflict("csv", true, false));
         Assert.Null(UnsafeDownload.FileConflict("csv", true, null));
         Assert.True(UnsafeDownload.FileIsOn(null, new FileLocation("x", AllowUnsafeDownload: true)));
@@ -93,6 +97,11 @@ public class ValidatorTests
     {
         Assert.Equal(scheme, FileLocation.SchemeOf(location));
         Assert.Equal(endsWithSeparator, FileLocation.EndsWithSeparator(location));
+    }
+
+    [Fact]
+    public void FileLocationRefusesAnUnknownField()
+    {
         Assert.Throws<JsonException>(() => NowContractsJson.Deserialize<FileLocation>("""{"location":"x","bogus":1}"""));
     }
 

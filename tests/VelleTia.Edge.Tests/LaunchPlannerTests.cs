@@ -30,6 +30,9 @@ public class LaunchPlannerTests
         Assert.Equal(("1.0.0", false), (plan.Version, plan.WatchForHealth));
         Assert.Equal((UpdateState.RolledBack, "2.0.0", 0), (plan.Marker.State, plan.Marker.FailedVersion, plan.Marker.Attempts));
         Assert.Equal(["1.0.0"], plan.Marker.History);
-        Assert.Equal(UpdateState.RolledBack, new LaunchPlanner().OnUnhealthy(Pending, "crashed").State);
     }
+
+    [Fact]
+    public void PendingVersionRollsBackWhenUnhealthy() =>
+        Assert.Equal(UpdateState.RolledBack, new LaunchPlanner().OnUnhealthy(Pending, "crashed").State);
 }

@@ -98,7 +98,7 @@ public sealed class LauncherJobsTests(Bridge2 bridge2)
     }
 
     [Fact]
-    public async Task At_start_the_products_old_log_files_are_removed_and_newer_ones_kept()
+    public async Task At_start_the_products_old_log_files_and_leftover_downloads_are_removed_and_newer_logs_kept()
     {
         using var install = new Install();
         var logs = Directory.CreateDirectory(Path.Combine(install.Data, "logs")).FullName;
@@ -112,10 +112,13 @@ public sealed class LauncherJobsTests(Bridge2 bridge2)
 
         string[] old = [Log("bridge-20200101.log", 40), Log("launcher-20200101.log", 31)];
         string[] kept = [Log("bridge-20200102.log", 29), Log("agent-20200101.log", 40)];
+        var download = Path.Combine(Directory.CreateDirectory(Path.Combine(install.Data, "tmp")).FullName, "pelvotor-bridge-2.0.0-abc.zip");
+        File.WriteAllText(download, "x");
         install.Start();
         await install.StartedAsync(1);
 
         Assert.All(old, file => Assert.False(File.Exists(file)));
+        Assert.False(File.Exists(download));
         Assert.All(kept, file => Assert.True(File.Exists(file)));
         Assert.Equal(0, await install.StopAsync());
     }

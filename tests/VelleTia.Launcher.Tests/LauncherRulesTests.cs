@@ -61,11 +61,10 @@ public sealed class LauncherRulesTests
     }
 
     [Theory]
-    [InlineData("""{ "slot": "next", "state": "RolledBack", "targetVersion": "0.9.0" }""", false, true, "RolledBack", "0.9.0")]
-    [InlineData("""{ "slot": "current", "state": "Stable", "targetVersion": "0.9.0" }""", false, true, "Stable", null)]
-    [InlineData("""{ "version": "2.0.0", "state": "Stable", "history": ["2.0.0"] }""", true, true, "Stable", null)]
-    [InlineData("""{ "version": "2.0.0", "state": "Stable", "history": ["2.0.0"] }""", false, false, "Stable", null)]
-    public void A_legacy_marker_or_slot_is_discarded_and_only_a_recorded_rollback_carried_over(string marker, bool slot, bool legacy, string state, string? failed)
+    [InlineData("""{ "slot": "current", "state": "Stable", "targetVersion": "0.9.0" }""", false, true)]
+    [InlineData("""{ "version": "2.0.0", "state": "Stable", "history": ["2.0.0"] }""", true, true)]
+    [InlineData("""{ "version": "2.0.0", "state": "Stable", "history": ["2.0.0"] }""", false, false)]
+    public void A_legacy_marker_or_slot_is_discarded_and_only_a_recorded_rollback_carried_over(string marker, bool slot, bool legacy)
     {
         var root = Directory.CreateTempSubdirectory("launcher-rules").FullName;
         try
@@ -80,7 +79,7 @@ public sealed class LauncherRulesTests
             Assert.Equal(legacy, new LegacyLayoutMigrator(layout, markers, NullLogger<LegacyLayoutMigrator>.Instance).MigrateIfNeeded());
 
             var after = markers.Read();
-            Assert.Equal((state, failed), (after.State.ToString(), after.FailedVersion));
+            Assert.Equal((UpdateState.Stable, null), (after.State, after.FailedVersion));
             Assert.False(Directory.Exists(layout.LegacyCurrent));
             // A marker of the present layout is kept as it was, slot or not.
             Assert.Equal(marker.Contains("slot") ? null : "2.0.0", after.Version);

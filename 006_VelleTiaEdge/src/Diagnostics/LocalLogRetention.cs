@@ -17,7 +17,7 @@ public sealed class LocalLogRetention(
 {
     public void Prune()
     {
-        var cutoff = time.GetUtcNow().UtcDateTime.AddDays(-Math.Max(1, retentionDays));
+        var cutoff = time.GetUtcNow().UtcDateTime.AddDays(-retentionDays);
         foreach (var prefix in product.LogFilePrefixes)
         {
             Delete(logsDirectory, prefix + "*", cutoff);
