@@ -17,7 +17,7 @@ public static class CanonicalVersion
     /// Build metadata after '+' is dropped and missing parts count as zero: "1.4.2+abc" gives
     /// "1.4.2.0"; "1.5.0-rc1" gives <c>null</c>.
     /// </summary>
-    public static string? Of(string version)
+    private static string? Of(string version)
     {
         var core = version.Split('+')[0];
         var parts = core.Split('.');
