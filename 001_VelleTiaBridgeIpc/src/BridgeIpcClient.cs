@@ -20,7 +20,7 @@ public sealed class BridgeIpcException(string code, string message) : Exception(
 /// <summary>A frame that breaks the protocol.</summary>
 public sealed class IpcProtocolException(string message, Exception? inner = null) : Exception(message, inner);
 
-/// <summary>Nothing listens on the endpoint, or this user may not open it.</summary>
+/// <summary>Nothing listens on the endpoint, this user may not open it, or the service dropped the connection.</summary>
 public sealed class BridgeServiceUnavailableException(string message, Exception? inner = null) : Exception(message, inner);
 
 /// <summary>The endpoint belongs to someone other than the Bridge service.</summary>
@@ -132,9 +132,19 @@ public sealed class BridgeIpcClient(IpcEndpoint endpoint) : IBridgeIpcClient
     {
         using var stream = await IpcTransport.ConnectAsync(endpoint, ConnectTimeout, cancellationToken).ConfigureAwait(false);
         JsonElement? body = payload is null ? null : JsonSerializer.SerializeToElement(payload, payload.GetType(), IpcProtocol.Json);
-        await IpcFrames.WriteAsync(stream, new IpcRequest(IpcProtocol.Version, operation, body), cancellationToken).ConfigureAwait(false);
+        IpcResponse? answer;
+        try
+        {
+            await IpcFrames.WriteAsync(stream, new IpcRequest(IpcProtocol.Version, operation, body), cancellationToken).ConfigureAwait(false);
+            answer = await IpcFrames.ReadAsync<IpcResponse>(stream, cancellationToken).ConfigureAwait(false);
+        }
+        catch (IOException exception)
+        {
+            // The connection broke under the exchange: the service went away, as when it stops.
+            throw new BridgeServiceUnavailableException($"The PelvoTor Bridge service dropped the connection: {exception.Message}", exception);
+        }
 
-        var response = await IpcFrames.ReadAsync<IpcResponse>(stream, cancellationToken).ConfigureAwait(false)
+        var response = answer
             ?? throw new IpcProtocolException($"The service closed the connection without answering '{operation}'.");
         if (response.Error is { } error)
         {

@@ -92,6 +92,19 @@ public sealed class BridgeRulesTests
         await host.StopAsync();
     }
 
+    [Fact]
+    public async Task A_service_that_drops_the_connection_mid_request_reads_as_not_running()
+    {
+        using var bridge = new BridgeFolder();
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixDomainSocketEndPoint(bridge.Control));
+        listener.Listen();
+        var status = bridge.Client.GetStatusAsync();
+        (await listener.AcceptAsync()).Dispose();
+
+        await Assert.ThrowsAsync<BridgeServiceUnavailableException>(() => status);
+    }
+
     [Theory]
     [InlineData(BridgeConnectionState.Connected, false, IpcConnectionState.Stopped, "The PelvoTor Bridge service is not running. Last known state: connected since ")]
     [InlineData(BridgeConnectionState.Stopped, false, IpcConnectionState.Stopped, "as written")]

@@ -27,6 +27,18 @@ public sealed class OnlineTunnelTests
         // Close codes of the tunnels' data sockets: ended by CloseTunnel, refused as disabled.
         static int?[] Ends(System.Text.Json.Nodes.JsonNode d) => [.. d["tunnels"]!.AsArray().Select(t => (int?)t!["close_status"]).Where(s => s is not null).Distinct().Order()];
         await bridge.DeviceAsync(d => Ends(d) is [1000, 4001]);
+
+        // A destination that keeps sending to a client that reads nothing: switching its service
+        // off still ends the session, though the send to that client never completes.
+        var flood = new TcpListener(IPAddress.Loopback, 0);
+        flood.Start();
+        _ = Task.Run(async () => { using var source = await flood.AcceptTcpClientAsync(); while (true) await source.GetStream().WriteAsync(new byte[65536]); });
+        await bridge.RunAsync("services", "add", "--name", "flood", "--host", "127.0.0.1", "--port", ((IPEndPoint)flood.LocalEndpoint).Port.ToString());
+        using var stalled = new TcpClient { ReceiveBufferSize = 4096 };
+        await stalled.ConnectAsync(IPAddress.Loopback, (await bridge.StatusAsync(s => s.Services is [_, _, { PublicPort: not null }])).Services[2].PublicPort!.Value);
+        await bridge.StatusAsync(s => s.OpenSessions == 1);
+        await bridge.RunAsync("services", "edit", "flood", "--disable");
+        await bridge.StatusAsync(s => s.OpenSessions == 0);
     }
 
     private static async Task<TcpClient> EchoedAsync(int port)

@@ -165,11 +165,17 @@ internal sealed partial class StatusCommand(BridgeCommandLine cli)
             return !process.HasExited;
         }
         catch (Exception exception)
-            when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
+            when (exception is ArgumentException or InvalidOperationException)
         {
-            // A missing pid throws ArgumentException, and a process that cannot be inspected
-            // throws the others; both count as not running.
+            // A missing pid throws ArgumentException, and InvalidOperationException says there is
+            // no process to read; both count as not running.
             return false;
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // The process exists but this user may not inspect it, as with a service that runs
+            // under another account: it still runs.
+            return true;
         }
     }
 

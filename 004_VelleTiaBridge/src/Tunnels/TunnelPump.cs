@@ -20,7 +20,8 @@ public sealed class TunnelPump(TunnelOptions options, TimeProvider time)
     {
         var counters = new Counters();
 
-        // Lets the outbound loop's reads from the destination be stopped once the connection has ended.
+        // Lets the outbound loop's reads from the destination, and a send the data socket does not
+        // take, be stopped once the connection has ended.
         using var stopReading = new CancellationTokenSource();
 
         // Inbound uses no cancellation token; it ends only when the peer closes or the socket is
@@ -40,7 +41,8 @@ public sealed class TunnelPump(TunnelOptions options, TimeProvider time)
                 ? (inbound.IsCompletedSuccessfully ? TunnelPumpEnd.ClientClosed : TunnelPumpEnd.Broken)
                 : TunnelPumpEnd.Stopped;
 
-        // Stop reading from the destination and wait for the outbound loop before closing the data socket.
+        // Stop the outbound loop, reading or sending, and wait for it before closing the data socket;
+        // a send cut short this way aborts the socket.
         await stopReading.CancelAsync().ConfigureAwait(false);
         // Outbound must stop before the close so no SendAsync races CloseOutputAsync on the same
         // socket.
@@ -89,7 +91,7 @@ public sealed class TunnelPump(TunnelOptions options, TimeProvider time)
                 if (read == 0)
                     return;
 
-                await socket.SendAsync(buffer.AsMemory(0, read), WebSocketMessageType.Binary, endOfMessage: true, CancellationToken.None).ConfigureAwait(false);
+                await socket.SendAsync(buffer.AsMemory(0, read), WebSocketMessageType.Binary, endOfMessage: true, stopReading).ConfigureAwait(false);
                 Interlocked.Add(ref counters.Out, read);
             }
         }

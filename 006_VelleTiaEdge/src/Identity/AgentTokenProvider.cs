@@ -47,9 +47,11 @@ public sealed class AgentTokenProvider : IAgentTokenProvider
         _revocation.ThrowIfRevoked();
 
         // This fast path takes no lock; a stale read costs at most one wait on the gate, where the
-        // token is checked again.
-        if (IsUsable(_token))
-            return _token!;
+        // token is checked again. The field is read once, so a token nulled under the gate meanwhile
+        // is not what returns.
+        var token = _token;
+        if (IsUsable(token))
+            return token!;
 
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try

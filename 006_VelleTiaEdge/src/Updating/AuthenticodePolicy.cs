@@ -184,7 +184,7 @@ public sealed class AuthenticodePolicy
 
         if (!result.Valid)
             problem = $"The agent executable of version {version} is not validly signed with Authenticode: {result.Problem}.";
-        else if (ExpectedSigner is { } expected && result.Signer?.Contains(expected, StringComparison.OrdinalIgnoreCase) != true)
+        else if (ExpectedSigner is { } expected && !SignedBy(result.Signer, expected))
             problem = $"The agent executable of version {version} is signed by '{result.Signer}', not by '{expected}'.";
         else
             problem = null;
@@ -196,6 +196,22 @@ public sealed class AuthenticodePolicy
             throw new UpdateVerificationException(problem);
 
         _warn($"{problem} Accepted because Update:AllowUnsigned is on.");
+    }
+
+    /// <summary>Whether each part of <paramref name="expected"/> (such as O=PelvoTor Corp) is a whole part of
+    /// the signer's subject, not text inside one; a plain name must be the whole value of a part.</summary>
+    private static bool SignedBy(string? subject, string expected)
+    {
+        if (subject is null)
+            return false;
+        var parts = new X500DistinguishedName(subject).EnumerateRelativeDistinguishedNames()
+            .Where(part => !part.HasMultipleElements).ToList();
+        bool Has(string? type, string? value) => parts.Any(part => (type is null || part.GetSingleElementType().Value == type)
+            && string.Equals(part.GetSingleElementValue(), value, StringComparison.OrdinalIgnoreCase));
+        return expected.Contains('=')
+            ? new X500DistinguishedName(expected).EnumerateRelativeDistinguishedNames()
+                .All(part => !part.HasMultipleElements && Has(part.GetSingleElementType().Value, part.GetSingleElementValue()))
+            : Has(null, expected);
     }
 }
 
