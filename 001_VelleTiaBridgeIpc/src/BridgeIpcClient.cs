@@ -132,11 +132,12 @@ public sealed class BridgeIpcClient(IpcEndpoint endpoint) : IBridgeIpcClient
     {
         using var stream = await IpcTransport.ConnectAsync(endpoint, ConnectTimeout, cancellationToken).ConfigureAwait(false);
         JsonElement? body = payload is null ? null : JsonSerializer.SerializeToElement(payload, payload.GetType(), IpcProtocol.Json);
-        IpcResponse? answer;
+        IpcResponse response;
         try
         {
             await IpcFrames.WriteAsync(stream, new IpcRequest(IpcProtocol.Version, operation, body), cancellationToken).ConfigureAwait(false);
-            answer = await IpcFrames.ReadAsync<IpcResponse>(stream, cancellationToken).ConfigureAwait(false);
+            response = await IpcFrames.ReadAsync<IpcResponse>(stream, cancellationToken).ConfigureAwait(false)
+                ?? throw new IpcProtocolException($"The service closed the connection without answering '{operation}'.");
         }
         catch (IOException exception)
         {
@@ -144,8 +145,6 @@ public sealed class BridgeIpcClient(IpcEndpoint endpoint) : IBridgeIpcClient
             throw new BridgeServiceUnavailableException($"The PelvoTor Bridge service dropped the connection: {exception.Message}", exception);
         }
 
-        var response = answer
-            ?? throw new IpcProtocolException($"The service closed the connection without answering '{operation}'.");
         if (response.Error is { } error)
         {
             throw new BridgeIpcException(error.Code, error.Message);
